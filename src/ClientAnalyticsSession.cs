@@ -31,7 +31,7 @@ namespace Microsoft.ApplicationInsights.Telemetry.Droid
         // The session end/begin resolution of 5 minutes
 		public const int MAX_DELAY_BETWEEN_EVENTS = 300000; // 5 *60 * 1000
         public SessionData SessionInfo { get; set; }
-        private const string INSTRUMENTATION_SERVER = "https://dc.services.visualstudio.com/stats";
+        private static string INSTRUMENTATION_SERVER { get { return System.Environment.GetEnvironmentVariable("INSTRUMENTATION_SERVER") ?? "https://dc.services.visualstudio.com/stats"; } }
         private const string TRANSACTIONS_TAG = "transactions";
         private const string INSTRUMENTATION_LOCAL_DIR = "instrumentation";
         private const string SESSION_START_EVENT_PATTERN = "SESSION_START_EVENT";

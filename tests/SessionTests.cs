@@ -18,22 +18,31 @@ namespace Telemetry.Tests
     /// Runs the jobs through ClientAnalyticsSession.Default on a stand-in Context whose cache is a
     /// fresh temporary directory, and reads back the files that OnStop writes.
     /// </summary>
-    public class SessionTests : IDisposable
+    public partial class SessionTests : IDisposable
     {
         private const string SESSION_START = "App Lifecycle/Session Start";
         private readonly ClientAnalyticsSession mSession = ClientAnalyticsSession.Default;
-        private readonly Context mContext;
+        private readonly string mCacheRoot = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        private Context mContext;
 
         public SessionTests()
         {
-            this.mContext = new Context { CacheDir = new Java.IO.File(Path.GetTempPath(), Guid.NewGuid().ToString("N")) };
-            this.mContext.CacheDir.Mkdir();
+            this.mContext = this.NewContext("cache");
             this.mSession.Enabled = true;
+            // Uploads go to a port where nothing listens unless a test points them elsewhere.
+            Environment.SetEnvironmentVariable("INSTRUMENTATION_SERVER", FreeAddress());
         }
 
         public void Dispose()
         {
-            Directory.Delete(this.mContext.CacheDir.AbsolutePath, true);
+            Directory.Delete(this.mCacheRoot, true);
+        }
+
+        private Context NewContext(string cacheName)
+        {
+            var context = new Context { CacheDir = new Java.IO.File(this.mCacheRoot, cacheName) };
+            Directory.CreateDirectory(context.CacheDir.AbsolutePath);
+            return context;
         }
 
         /// <summary>
