@@ -53,16 +53,13 @@ namespace Android.Content
         /// </summary>
         public ISharedPreferences GetSharedPreferences(string name, int mode)
         {
-            lock (this.mPreferences)
+            ISharedPreferences prefs;
+            if (!this.mPreferences.TryGetValue(name, out prefs))
             {
-                ISharedPreferences prefs;
-                if (!this.mPreferences.TryGetValue(name, out prefs))
-                {
-                    prefs = new SharedPreferences();
-                    this.mPreferences.Add(name, prefs);
-                }
-                return prefs;
+                prefs = new SharedPreferences();
+                this.mPreferences.Add(name, prefs);
             }
+            return prefs;
         }
 
         public object GetSystemService(string name)
