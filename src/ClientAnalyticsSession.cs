@@ -80,9 +80,9 @@ namespace Microsoft.ApplicationInsights.Telemetry.Droid
         }
 
         /// <summary>
-        /// Only the first call stores the id and builds SessionInfo, which sets a new session id.
-        /// Later calls keep both unless UnInitialize ran first. Enabled must already be true for
-        /// the upload task to start.
+        /// Only the first call stores the id and builds SessionInfo, which sets a new session id,
+        /// and counts as activity for the gap check in OnStart. Later calls keep both unless
+        /// UnInitialize ran first. Enabled must already be true for the upload task to start.
         /// </summary>
         public void Initialize(Context context, string applicationInsightsId)
         {
@@ -92,6 +92,7 @@ namespace Microsoft.ApplicationInsights.Telemetry.Droid
                     this.mApplicationInsightsId = applicationInsightsId;
                     mIsInitialized = true;
                     this.SessionInfo = new SessionData(context);
+                    this.mLastEvent = DateTime.UtcNow;
                 }
             }
             if(mEnabled)
@@ -108,10 +109,10 @@ namespace Microsoft.ApplicationInsights.Telemetry.Droid
             {
                 if(mIsInitialized && mEnabled)
                 {
-                    // A gap longer than MAX_DELAY_BETWEEN_EVENTS since the last event or stop
-                    // starts a new session. Clearing the flag lets Initialize build a new
-                    // SessionData. mLock is re-entrant, so Initialize may lock it again on this
-                    // thread.
+                    // A gap longer than MAX_DELAY_BETWEEN_EVENTS since the session began, the
+                    // last event or stop starts a new session. Clearing the flag lets Initialize
+                    // build a new SessionData. mLock is re-entrant, so Initialize may lock it again
+                    // on this thread.
                     if((DateTime.UtcNow - mLastEvent).TotalMilliseconds > MAX_DELAY_BETWEEN_EVENTS)
                     {
                         this.UnInitialize();
@@ -265,9 +266,8 @@ namespace Microsoft.ApplicationInsights.Telemetry.Droid
                     lock (mStorageLock)
                     {
                         // Mkdir returns false when the directory already exists. The next number
-                        // is then derived from the existing names, which must all parse as int.
-                        // The result always exceeds the largest, e.g. files "1","2" in that order
-                        // give 3.
+                        // is then one more than the largest of the existing names, which must all
+                        // parse as int and may come in any order, e.g. files "2","1" give 3.
                         if (!appKeyDir.Mkdir())
                         {
                             var path = appKeyDir.List();
@@ -276,11 +276,10 @@ namespace Microsoft.ApplicationInsights.Telemetry.Droid
                                 foreach (var file in path)
                                 {
                                     int nextId = Int32.Parse(file);
-                                    if (sequenceId < nextId)
+                                    if (sequenceId <= nextId)
                                     {
-                                        sequenceId = nextId;
+                                        sequenceId = nextId + 1;
                                     }
-                                    sequenceId++;
                                 }
                             }
                         }
@@ -372,7 +371,7 @@ namespace Microsoft.ApplicationInsights.Telemetry.Droid
 
                 request.Content.Headers.ContentType = new MediaTypeHeaderValue(ClientAnalyticsSession.URL_ENCODED_CONTENT_TYPE);
                 var handler = new HttpClientHandler();
-                var client = new HttpClient(handler);
+                using var client = new HttpClient(handler);
                 var response = client.SendAsync(request);
                 response.Wait();
                 return response.Result.IsSuccessStatusCode;
@@ -438,6 +437,7 @@ namespace Microsoft.ApplicationInsights.Telemetry.Droid
         private bool SendSessionClose(String sessionId, int sequenceNumber)
         {
             var request = new HttpRequestMessage(HttpMethod.Post, ClientAnalyticsSession.INSTRUMENTATION_SERVER);
+            try {
                 var wrapper = GetPacketWrapper(false, sequenceNumber, sessionId);
                 wrapper.Add(ClientAnalyticsSession.TRANSACTIONS_TAG, new JArray());
             
@@ -448,10 +448,15 @@ namespace Microsoft.ApplicationInsights.Telemetry.Droid
 
                 request.Content.Headers.ContentType = new MediaTypeHeaderValue(ClientAnalyticsSession.URL_ENCODED_CONTENT_TYPE);
                 var handler = new HttpClientHandler();
-                var client = new HttpClient(handler);
+                using var client = new HttpClient(handler);
                 var response = client.SendAsync(request);
                 response.Wait();
                 return response.Result.IsSuccessStatusCode;
+            }
+            catch
+            {
+               return false;
+            }
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Android.Util;
 using Android.Content.Res;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Java.Util;
 using System.Globalization;
@@ -122,9 +123,8 @@ namespace Microsoft.ApplicationInsights.Telemetry.Droid
             obj.Add(BROWSER_TAG, "Unknown");
             JObject dataObject = new JObject();
             this.SerializeData(dataObject);
-            // Removes every newline and space from the indented text, including those inside names
-            // and values, e.g. a value "two words" becomes "twowords".
-            string removespace = dataObject.ToString().Replace("\n", "").Replace(" ", "");
+            // Compact text, with no newlines or indenting; spaces inside names and values are kept.
+            string removespace = dataObject.ToString(Formatting.None);
             obj.Add(DATA_TAG, removespace);
             obj.Add(DEVICE_MODEL_TAG, sessionInfo.DeviceModel);
             obj.Add(DATE_TIME_TAG, this.EventCreated.ToString(ClientAnalyticsSession.DateFormat));
@@ -140,9 +140,10 @@ namespace Microsoft.ApplicationInsights.Telemetry.Droid
             obj.Add(SCREEN_TAG, sessionInfo.ScreenResolution);
             obj.Add(SOURCE_TYPE_TAG, InstrumentationEvent.CLIENT_ID);
             obj.Add(PAGE_TAG, this.mEventName);
-            // BaseUtcOffset leaves out daylight saving, and the parts are not zero-padded, e.g.
-            // +5:30 gives "5:30" and +1:00 gives "1:0".
-            obj.Add(TIME_ZONE_TAG, TimeZoneInfo.Local.BaseUtcOffset.Hours + ":" + TimeZoneInfo.Local.BaseUtcOffset.Minutes);
+            // The offset at the event's time, daylight saving included. The parts are not
+            // zero-padded and only the hours carry the sign, e.g. +5:30 gives "5:30", +1:00 gives
+            // "1:0" and -3:30 gives "-3:30".
+            obj.Add(TIME_ZONE_TAG, TimeZoneInfo.Local.GetUtcOffset(this.EventCreated).Hours + ":" + Math.Abs(TimeZoneInfo.Local.GetUtcOffset(this.EventCreated).Minutes));
             obj.Add(ANONYMOUS_ID_TAG, "{" + sessionInfo.DeviceId.ToUpper() + "}");
             return obj;
         }

@@ -85,7 +85,7 @@ namespace Telemetry.Tests
         {
             string sessionId = this.StartSession();
             this.mSession.LogEvent("Plain");
-            this.mSession.LogEvent("Menu/Open", "item", "file");
+            this.mSession.LogEvent("Menu/Open", "item", "new file");
             this.mSession.LogEvent("Stats", new Dictionary<string, object> { { "kind", "full" } }, new Dictionary<string, object> { { "count", 3 } });
             var built = new InstrumentationEvent(EventType.LogEvent, "Built", null, null);
             built.AddProperty("source", "test");
@@ -103,7 +103,7 @@ namespace Telemetry.Tests
             Assert.Equal("{\"vh\":[{\"vN\":0,\"vP\":\"" + SESSION_START + "\"}]}", (string)transactions[0]["data"]);
             Assert.Equal("event", (string)transactions[1]["jsa"]);
             Assert.Equal("{\"evt\":[{\"eN\":\"Plain\",\"eP\":\"\",\"eV\":\"\"}]}", (string)transactions[1]["data"]);
-            Assert.Equal("{\"evt\":[{\"eN\":\"Open\",\"eP\":\"Menu\"}],\"prp\":[{\"pN\":\"item\",\"pV\":\"file\"}]}", (string)transactions[2]["data"]);
+            Assert.Equal("{\"evt\":[{\"eN\":\"Open\",\"eP\":\"Menu\"}],\"prp\":[{\"pN\":\"item\",\"pV\":\"new file\"}]}", (string)transactions[2]["data"]);
             Assert.Equal("{\"evt\":[{\"eN\":\"Stats\",\"eP\":\"\",\"eV\":\"\"}],\"prp\":[{\"pN\":\"kind\",\"pV\":\"full\"}],\"met\":[{\"pN\":\"count\",\"pV\":3}]}", (string)transactions[3]["data"]);
             Assert.Equal("{\"evt\":[{\"eN\":\"Built\",\"eP\":\"\",\"eV\":\"\"}],\"prp\":[{\"pN\":\"source\",\"pV\":\"test\"}],\"met\":[{\"pN\":\"size\",\"pV\":\"12\"}]}", (string)transactions[4]["data"]);
 
@@ -112,6 +112,10 @@ namespace Telemetry.Tests
             packet = this.ReadFile(sessionId, 2);
             Assert.Equal(2, (int)packet["sequenceId"]);
             Assert.Equal(new[] { "Again" }, Names(packet));
+
+            this.mSession.LogEvent("Third");
+            this.mSession.OnStop(this.mContext);
+            Assert.Equal(3, (int)this.ReadFile(sessionId, 3)["sequenceId"]);
         }
 
         [Fact]
@@ -149,6 +153,8 @@ namespace Telemetry.Tests
         public void SessionIsKeptUntilANewOneStarts()
         {
             string first = this.StartSession();
+            this.mSession.OnStart(this.mContext);
+            Assert.Equal(first, this.mSession.SessionInfo.SessionId);
             this.mSession.LogEvent("First");
             this.mSession.OnStop(this.mContext);
             this.mSession.OnStart(this.mContext);
