@@ -143,7 +143,8 @@ namespace Microsoft.ApplicationInsights.Telemetry.Droid
             // The offset at the event's time, daylight saving included. The parts are not
             // zero-padded and only the hours carry the sign, e.g. +5:30 gives "5:30", +1:00 gives
             // "1:0" and -3:30 gives "-3:30".
-            obj.Add(TIME_ZONE_TAG, TimeZoneInfo.Local.GetUtcOffset(this.EventCreated).Hours + ":" + Math.Abs(TimeZoneInfo.Local.GetUtcOffset(this.EventCreated).Minutes));
+            TimeSpan offset = TimeZoneInfo.Local.GetUtcOffset(this.EventCreated);
+            obj.Add(TIME_ZONE_TAG, offset.Hours + ":" + Math.Abs(offset.Minutes));
             obj.Add(ANONYMOUS_ID_TAG, "{" + sessionInfo.DeviceId.ToUpper() + "}");
             return obj;
         }
