@@ -35,7 +35,15 @@ namespace Telemetry.Tests
 
         public void Dispose()
         {
-            Directory.Delete(this.mCacheRoot, true);
+            // An upload task that still runs may create the instrumentation directory again while
+            // it is deleted; the temporary directory is then left behind.
+            try
+            {
+                Directory.Delete(this.mCacheRoot, true);
+            }
+            catch (IOException)
+            {
+            }
         }
 
         private Context NewContext(string cacheName)
