@@ -124,8 +124,7 @@ namespace Microsoft.ApplicationInsights.Telemetry.Droid
             JObject dataObject = new JObject();
             this.SerializeData(dataObject);
             // Compact text, with no newlines or indenting; spaces inside names and values are kept.
-            string removespace = dataObject.ToString(Formatting.None);
-            obj.Add(DATA_TAG, removespace);
+            obj.Add(DATA_TAG, dataObject.ToString(Formatting.None));
             obj.Add(DEVICE_MODEL_TAG, sessionInfo.DeviceModel);
             obj.Add(DATE_TIME_TAG, this.EventCreated.ToString(ClientAnalyticsSession.DateFormat));
             obj.Add(COHORT_BEACON_TAG, sessionInfo.Ica.ToString());
