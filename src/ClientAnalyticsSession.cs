@@ -256,7 +256,7 @@ namespace Microsoft.ApplicationInsights.Telemetry.Droid
             {
                 var instrumentationDir = new File(cacheDir.AbsolutePath, ClientAnalyticsSession.INSTRUMENTATION_LOCAL_DIR);
 			    instrumentationDir.Mkdir();
-                var appKeyDir = new File(instrumentationDir, sessionInfo.SessionId);
+                var sessionDir = new File(instrumentationDir, sessionInfo.SessionId);
                 int sequenceId = 1;
                 FileOutputStream outStream = null;
                 try
@@ -268,23 +268,23 @@ namespace Microsoft.ApplicationInsights.Telemetry.Droid
                         // Mkdir returns false when the directory already exists. The next number
                         // is then one more than the largest of the existing names, which must all
                         // parse as int and may come in any order, e.g. files "2","1" give 3.
-                        if (!appKeyDir.Mkdir())
+                        if (!sessionDir.Mkdir())
                         {
-                            var path = appKeyDir.List();
-                            if (path != null)
+                            var fileNames = sessionDir.List();
+                            if (fileNames != null)
                             {
-                                foreach (var file in path)
+                                foreach (var file in fileNames)
                                 {
-                                    int nextId = Int32.Parse(file);
-                                    if (sequenceId <= nextId)
+                                    int fileId = Int32.Parse(file);
+                                    if (sequenceId <= fileId)
                                     {
-                                        sequenceId = nextId + 1;
+                                        sequenceId = fileId + 1;
                                     }
                                 }
                             }
                         }
 
-                        var sessionFile = new File(appKeyDir, sequenceId.ToString());
+                        var sessionFile = new File(sessionDir, sequenceId.ToString());
                         outStream = new FileOutputStream(sessionFile.AbsolutePath, false);
                     }
                     // Only a session's first file gets the session start event placed ahead of its
